@@ -96,7 +96,7 @@ namespace VHDAzureBackup
                 long size = ((long)(inputStream.Length / 512)) * 512;
                 if ((inputStream.Length % 512) > 0) {
                     size += 512;
-                    Console.WriteLine("Warning : file size adjusted to {0} (512 boundary)", size);
+                    Console.WriteLine("Warning : file size adjusted to {0:0,0} (512 boundary)", size);
                 }
 
                 Console.WriteLine("File size : {0:0,0}", inputStream.Length);
@@ -155,7 +155,7 @@ namespace VHDAzureBackup
                         // padding up to the 512 boundary.
                         data = new byte[remainder];
                         Console.WriteLine("Last page : {0:0,0}", remainder);
-                        Console.WriteLine("Padding   : {0:0,0}", inputStream.Length % 512);
+                        Console.WriteLine("Padding   : {0:0,0}", size - inputStream.Length);
 
                         using (System.IO.MemoryStream lastPageStream = new System.IO.MemoryStream(data))
                         {
