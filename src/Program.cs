@@ -46,7 +46,7 @@ namespace VHDAzureBackup
                 };
                 help.AdditionalNewLineAfterOption = false;
                 help.AddPreOptionsLine("Usage: VHDAzureBackup -a myaccount -k e1F4N+... -f c:\\data\\file.vhd -n backupName");
-                help.AddPreOptionsLine("\tVHD will then be available at http://myaccount.blob.core.windows.net/backups/backupName/file.vhd");
+                help.AddPreOptionsLine("\tVHD will then be available at https://myaccount.blob.core.windows.net/backups/backupName/file.vhd");
                 help.AddOptions(this);
                 return help;
             }
@@ -105,10 +105,10 @@ namespace VHDAzureBackup
                 Console.WriteLine("Remainder : {0:0,0}", size - ((long)BLOB_PAGE_SIZE * pages));
                 Console.WriteLine("");
 
-                string destinationVirtualDirectory = "http://" + options.StorageAccount+ ".blob.core.windows.net/" + options.BlobPath;
+                string destinationVirtualDirectory = "https://" + options.StorageAccount+ ".blob.core.windows.net/" + options.BlobPath;
                 Console.WriteLine("Create blob : {0}", destinationVirtualDirectory);
 
-                var account = new CloudStorageAccount(new StorageCredentialsAccountAndKey(options.StorageAccount, options.StorageKey), false);
+                var account = new CloudStorageAccount(new StorageCredentialsAccountAndKey(options.StorageAccount, options.StorageKey), true);
                 var client = account.CreateCloudBlobClient();
 
 
@@ -227,6 +227,11 @@ namespace VHDAzureBackup
             {
                 throw new ArgumentException("Need a VHD Path");
             }
+
+            if (string.IsNullOrEmpty(options.BlobPath))
+            {
+                throw new ArgumentException("Need a backup name");
+            }
             return options;
         }
 
@@ -238,9 +243,8 @@ namespace VHDAzureBackup
             long unit = (long)Math.Pow(1024, suffix.Length - 1);
             foreach (string s in suffix)
             {
-                // The test is strictly greater, so a value exactly equal to a unit falls through
-                // to the next smaller suffix.
-                if (bytes > unit)
+                // A value exactly equal to a unit takes that unit's suffix, so 1 byte gives "1 bytes".
+                if (bytes >= unit)
                 {
                     return String.Format("{0:##.##} {1}", decimal.Divide(bytes, unit), s);
                 }

@@ -16,7 +16,7 @@ namespace VHDAzureBackup.Tests
     {
         const string Account = "devstoreaccount1";
         const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
-        static readonly BlobServiceClient service = new BlobServiceClient(new Uri("http://devstoreaccount1.blob.core.windows.net"), new StorageSharedKeyCredential(Account, Key));
+        static readonly BlobServiceClient service = new BlobServiceClient(new Uri("https://devstoreaccount1.blob.core.windows.net"), new StorageSharedKeyCredential(Account, Key));
 
         static Process Start(params string[] args)
         {
@@ -70,6 +70,8 @@ namespace VHDAzureBackup.Tests
             Assert.Equal((1, "Invalid arguments.\nStorage account and key must be specified.\n"), (noKey.exitCode, noKey.error));
             var noFile = Run("-a", Account, "-k", Key);
             Assert.Equal((1, "Invalid arguments.\nNeed a VHD Path\n"), (noFile.exitCode, noFile.error));
+            var noName = Run("-a", Account, "-k", Key, "-f", "disk.vhd");
+            Assert.Equal((1, "Invalid arguments.\nNeed a backup name\n"), (noName.exitCode, noName.error));
             var unknown = Run("-x", "disk.vhd");
             Assert.Equal(1, unknown.exitCode);
             Assert.Contains("Usage: VHDAzureBackup", unknown.error);
@@ -84,7 +86,7 @@ namespace VHDAzureBackup.Tests
             Assert.Equal(0, result.exitCode);
             Assert.Contains("Warning : file size adjusted to 2,500,096 (512 boundary)", result.output);
             Assert.Contains("Padding   : 96", result.output);
-            Assert.EndsWith("Backup Written to : http://devstoreaccount1.blob.core.windows.net/" + container + "\n", result.output);
+            Assert.EndsWith("Backup Written to : https://devstoreaccount1.blob.core.windows.net/" + container + "\n", result.output);
             Assert.Equal("binary/octet-stream", result.blob.GetProperties().Value.ContentType);
             Assert.Equal(data.Concat(new byte[96]), result.blob.DownloadContent().Value.Content.ToArray());
         }
@@ -127,7 +129,7 @@ namespace VHDAzureBackup.Tests
         {
             var container = service.CreateBlobContainer(NewName(), PublicAccessType.Blob).Value;
             container.UploadBlob("dir/disk.vhd", BinaryData.FromBytes(new byte[512]));
-            var client = new CloudStorageAccount(new StorageCredentialsAccountAndKey(Account, Key), false).CreateCloudBlobClient();
+            var client = new CloudStorageAccount(new StorageCredentialsAccountAndKey(Account, Key), true).CreateCloudBlobClient();
             new Program().UploadTo(client.GetBlobDirectoryReference(container.Name + "/dir"), null, false);
             Assert.Equal(PublicAccessType.None, container.GetAccessPolicy().Value.BlobPublicAccess);
         }
