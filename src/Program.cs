@@ -93,7 +93,7 @@ namespace VHDAzureBackup
                 // Page blobs must be sized in whole 512-byte units, so the size is rounded up. For
                 // example, a 2,500,000-byte file gives 4,882 full units (2,499,584 bytes) plus one
                 // more, so size is 2,500,096.
-                long size = ((long)(inputStream.Length / 512)) * 512;
+                long size = (inputStream.Length / 512) * 512;
                 if ((inputStream.Length % 512) > 0) {
                     size += 512;
                     Console.WriteLine("Warning : file size adjusted to {0:0,0} (512 boundary)", size);
